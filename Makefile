@@ -1,10 +1,16 @@
-# Builds the solution and runs its tests under Mono and Xvfb (see README.md).
+# Builds the stand-in device and the solution, and runs the tests under Mono and Xvfb (see README.md).
+
+STUBS := stubs/libwinusb.so stubs/libsetupapi.so stubs/libkernel32.so
 
 export MONO_IOMAP := all
+export LD_LIBRARY_PATH := $(CURDIR)/stubs$(if $(LD_LIBRARY_PATH),:$(LD_LIBRARY_PATH))
 
 .PHONY: build test
 
-build:
+$(STUBS): stubs/device.c
+	gcc -std=c99 -D_GNU_SOURCE -Wall -Wextra -O2 -shared -fPIC -o $@ $< -lpthread
+
+build: $(STUBS)
 	dotnet build JaldeRa.sln
 
 test: build
