@@ -1,4 +1,6 @@
 using System;
+using System.IO.Ports;
+using System.Linq;
 using System.Threading;
 using Dravilio;
 using Dravilio.IO;
@@ -71,6 +73,23 @@ namespace JaldeRa.Tests
 
             Assert.Equal("**Hex0A 41  **ASCII0 A", device.DebugDumpBuffer(new byte[] { 0x0A, 0x41 }));
             Assert.Equal("Empty buffer returned", device.DebugDumpBuffer(new byte[0]));
+        }
+
+        [Fact]
+        public void SerialPortDevicesTracksThePortsAndKeepsTheNameWhereWindowsAnswers()
+        {
+            SerialPortDevices.RegisterForDeviceNotifications();
+            Assert.Equal(SerialPort.GetPortNames().OrderBy(port => port), SerialPortDevices.AllSerialPorts.OrderBy(port => port));
+
+            // The stand-in's SetupAPI lists no COM port devices, and WMI is not there.
+            Assert.Equal("COM7", SerialPortDevices.GetSerialNumber("COM7"));
+            foreach (String port in SerialPortDevices.AllSerialPorts)
+            {
+                Assert.Equal(port, SerialPortDevices.GetSerialNumberFromPortName(port));
+            }
+
+            SerialPortDevices.StopReceivingDeviceNotifications();
+            Assert.Empty(SerialPortDevices.AllSerialPorts);
         }
     }
 }
