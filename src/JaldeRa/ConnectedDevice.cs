@@ -13,8 +13,8 @@ namespace JaldeRa
     public partial class ConnectedDevice : UserControl
     {
         private String serial = String.Empty;
-        private bool firmwareDiscovered = false;
-        private bool closing = false;
+        private volatile bool firmwareDiscovered = false;
+        private volatile bool closing = false;
         private CancelableFuture<String> versionReader = null;
 
         /// <summary>
