@@ -116,7 +116,7 @@ namespace Dravilio.Updater
                 return false;
             }
             pageSize = reply[0] | (reply[1] << 8);
-            flashSize = BitConverter.ToInt32(new byte[] { reply[2], reply[3], reply[4], reply[5] }, 0);
+            flashSize = reply[2] | (reply[3] << 8) | (reply[4] << 16) | (reply[5] << 24);
             return true;
         }
 
