@@ -30,11 +30,15 @@ namespace JaldeRa.Tests
         {
             ConnectedDeviceList list = new ConnectedDeviceList();
             ConnectedDevice first = new ConnectedDevice("SU100001");
+            ConnectedDevice second = new ConnectedDevice("SU100002");
+            // A device takes one open at a time, and the version label is set once the read has closed it.
+            Func<ConnectedDevice, bool> readEnded = device => device.Controls.OfType<Label>().Single().Text.StartsWith("v");
 
             Assert.True(list.AddDevice(first));
-            Assert.True(list.AddDevice(new ConnectedDevice("SU100002")));
+            Assert.True(list.AddDevice(second));
+            WaitFor(() => readEnded(first));
             ConnectedDevice duplicate = new ConnectedDevice("SU100001");
-            WaitFor(() => first.FirmwareDiscovered() && duplicate.FirmwareDiscovered());
+            WaitFor(() => readEnded(duplicate) && readEnded(second));
             Assert.False(list.AddDevice(duplicate));
             Assert.Equal(2, list.Controls.Count);
             Assert.Same(first, list.FindSerial("SU100001"));
