@@ -25,14 +25,22 @@ namespace JaldeRa.Tests
             }
         }
 
+        /// <summary>
+        /// The entry's version label, which a read of the device sets only after it has closed the device.
+        /// </summary>
+        internal static String Version(ConnectedDevice device)
+        {
+            return device.Controls.OfType<Label>().Single().Text;
+        }
+
         [Fact]
         public void ConnectedDeviceListAddsRefusesFindsAndRemovesDevices()
         {
             ConnectedDeviceList list = new ConnectedDeviceList();
             ConnectedDevice first = new ConnectedDevice("SU100001");
             ConnectedDevice second = new ConnectedDevice("SU100002");
-            // A device takes one open at a time, and the version label is set once the read has closed it.
-            Func<ConnectedDevice, bool> readEnded = device => device.Controls.OfType<Label>().Single().Text.StartsWith("v");
+            // A device takes one open at a time, so each read ends before the next of that device starts.
+            Func<ConnectedDevice, bool> readEnded = device => Version(device).StartsWith("v");
 
             Assert.True(list.AddDevice(first));
             Assert.True(list.AddDevice(second));
@@ -56,18 +64,17 @@ namespace JaldeRa.Tests
             {
                 form.Show();
                 ConnectedDevice[] devices = form.Controls.OfType<ConnectedDeviceList>().Single().Controls.OfType<ConnectedDevice>().ToArray();
-                Func<ConnectedDevice, String> version = device => device.Controls.OfType<Label>().Single().Text;
-                WaitFor(() => devices.All(device => version(device).StartsWith("v")));
+                WaitFor(() => devices.All(device => Version(device).StartsWith("v")));
 
                 Assert.Equal(new[] { "SU100001", "SU100002" }, devices.Select(device => device.Serial).OrderBy(serial => serial));
-                Assert.All(devices, device => Assert.Matches(@"^v\d+\.\d+\.\d+ \w+$", version(device)));
+                Assert.All(devices, device => Assert.Matches(@"^v\d+\.\d+\.\d+ \w+$", Version(device)));
 
                 devices[0].Controls.OfType<RadioButton>().Single().Checked = true;
 
                 TextBox debug = form.Controls.OfType<TextBox>().Single(box => box.Multiline);
                 Assert.Contains("Serial: " + devices[0].Serial, debug.Lines);
                 Assert.Contains("Boot loader part number: BL-2020-01", debug.Lines);
-                Assert.Contains("Application version: " + version(devices[0]), debug.Lines);
+                Assert.Contains("Application version: " + Version(devices[0]), debug.Lines);
                 Assert.Contains(debug.Lines, line => line.StartsWith("MAC address: 000780"));
             }
         }
