@@ -1,7 +1,9 @@
 using System;
 using System.IO.Ports;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Threading;
+using System.Windows.Forms;
 using Dravilio;
 using Dravilio.IO;
 using Dravilio.IO.USB;
@@ -87,6 +89,16 @@ namespace JaldeRa.Tests
             {
                 Assert.Equal(port, SerialPortDevices.GetSerialNumberFromPortName(port));
             }
+
+            // WM_DEVICECHANGE arrival and removal of COM9: a port header, then the name.
+            IntPtr broadcast = Marshal.AllocHGlobal(32);
+            Marshal.Copy(new int[] { 22, 3, 0 }, 0, broadcast, 3);
+            Marshal.Copy("COM9\0".ToCharArray(), 0, broadcast + 12, 5);
+            SerialPortDevices.OnDeviceChange(Message.Create(IntPtr.Zero, SerialPortDevices.WM_DEVICECHANGE, (IntPtr)0x8000, broadcast));
+            Assert.Contains("COM9", SerialPortDevices.AllSerialPorts);
+            SerialPortDevices.OnDeviceChange(Message.Create(IntPtr.Zero, SerialPortDevices.WM_DEVICECHANGE, (IntPtr)0x8004, broadcast));
+            Assert.DoesNotContain("COM9", SerialPortDevices.AllSerialPorts);
+            Marshal.FreeHGlobal(broadcast);
 
             SerialPortDevices.StopReceivingDeviceNotifications();
             Assert.Empty(SerialPortDevices.AllSerialPorts);

@@ -206,7 +206,7 @@ namespace Dravilio.IO
                         // The port name is a null-terminated UTF-16 string that follows the
                         // header. The header is three sequential uints, so the name starts 12
                         // bytes after LParam.
-                        string portName = Marshal.PtrToStringUni((IntPtr)(intPtr.ToInt32() + Marshal.SizeOf(typeof(DEV_BROADCAST_HDR))));
+                        string portName = Marshal.PtrToStringUni((IntPtr)(intPtr.ToInt64() + Marshal.SizeOf(typeof(DEV_BROADCAST_HDR))));
                         if (attachedSerialPorts.Contains(portName))
                         {
                             attachedSerialPorts.Remove(portName);
@@ -217,7 +217,7 @@ namespace Dravilio.IO
                 {
                     if (hdr.dbchDeviceType == DeviceChangeType.DBT_DEVTYP_PORT)
                     {
-                        int index = m.LParam.ToInt32() + Marshal.SizeOf(typeof(DEV_BROADCAST_HDR));
+                        long index = m.LParam.ToInt64() + Marshal.SizeOf(typeof(DEV_BROADCAST_HDR));
                         string portName = Marshal.PtrToStringUni((IntPtr)index);
                         if (!attachedSerialPorts.Contains(portName))
                         {
@@ -234,9 +234,6 @@ namespace Dravilio.IO
         public static String GetSerialNumber(String port)
         {
             String serialNumber = port;
-            String info = String.Empty;
-            int usbVid = 0;
-            int usbPid = 0;
             try
             {
                 IntPtr hDeviceInfoSet = SetupDi.SetupDiGetClassDevs(ref GUID_DEVINTERFACE_COMPORT,
@@ -252,6 +249,10 @@ namespace Dravilio.IO
                 while (SetupDi.SetupDiEnumDeviceInfo(hDeviceInfoSet, iMember++, device_info_data))
                 {
                     const uint bufferSize = 1024;
+                    // Each device starts with no IDs and no serial candidate of its own.
+                    String info = String.Empty;
+                    int usbVid = 0;
+                    int usbPid = 0;
 
                     #region Get Values from Registry
                     IntPtr hDeviceRegistryKey = SetupDi.SetupDiOpenDevRegKey(hDeviceInfoSet, device_info_data,
@@ -273,8 +274,7 @@ namespace Dravilio.IO
                             // The returned buffer begins with a 4-byte length of the name in
                             // bytes, followed by UTF-16 text. Hence the +4 offset and the /2 to
                             // get a character count.
-                            string str = Marshal.PtrToStringAuto((IntPtr)(buffer.ToInt32() + 4), Marshal.ReadInt32(buffer) / 2);
-                            Marshal.FreeHGlobal(buffer);
+                            string str = Marshal.PtrToStringAuto((IntPtr)(buffer.ToInt64() + 4), Marshal.ReadInt32(buffer) / 2);
                             // Splits the key path on backslashes. The third segment from the end
                             // must hold both vid_ and pid_, and the second from the end becomes
                             // the serial candidate.
@@ -319,6 +319,7 @@ namespace Dravilio.IO
                                 }
                             }
                         }
+                        Marshal.FreeHGlobal(buffer);
                         RegistryType pType = RegistryType.REG_NONE;
                         StringBuilder propertyBuffer = new StringBuilder(256);
                         length = (uint)propertyBuffer.Capacity;
