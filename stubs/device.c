@@ -5,12 +5,13 @@
  * LD_LIBRARY_PATH points at stubs/.
  *
  * It implements only the Win32 functions the project calls, synchronously: the SetupDi calls
- * that list device interfaces, CreateFileW, and the WinUsb_* calls of WinUsbDevice. The devices
- * (serial numbers from SYNCUP_DEVICES, comma-separated; two by default) have a CDC-style primary
- * interface (class 2/2/1) and a data interface (10/0/0) with bulk IN 0x81 and bulk OUT 0x02, and
- * answer the messages of DESIGN.md from their own state: versions, part numbers, MAC address,
- * boot loader mode and a 64 KiB flash of 128-byte pages. After a reset a device reports the
- * version block at the start of its flash, and its first iWRAP answer is empty.
+ * that list device interfaces, CreateFileW, SetFileCompletionNotificationModes, and the WinUsb_*
+ * calls of WinUsbDevice. The devices (serial numbers from SYNCUP_DEVICES, comma-separated; two
+ * by default) have a CDC-style primary interface (class 2/2/1) and a data interface (10/0/0)
+ * with bulk IN 0x81 and bulk OUT 0x02, and answer the messages of DESIGN.md from their own
+ * state: versions, part numbers, MAC address, boot loader mode and a 64 KiB flash of 128-byte
+ * pages. After a reset a device reports the version block at the start of its flash, and its
+ * first iWRAP answer is empty.
  *
  * Each library holds its own copy of this file's globals, so all device state is reached through
  * the handles that CreateFileW and WinUsb_Initialize return.
@@ -33,6 +34,7 @@
 
 #define ERROR_FILE_NOT_FOUND 2
 #define ERROR_ACCESS_DENIED 5
+#define ERROR_GEN_FAILURE 31
 #define ERROR_INSUFFICIENT_BUFFER 122
 #define ERROR_SEM_TIMEOUT 121
 #define ERROR_NO_MORE_ITEMS 259
@@ -87,6 +89,7 @@ static device_t devices[MAX_DEVICES];
 static int device_count = -1;
 static pthread_once_t devices_once = PTHREAD_ONCE_INIT;
 static int corrupt_next_reply;
+static int fail_next_read;
 
 static void add_device(const char *serial, size_t length)
 {
@@ -279,6 +282,12 @@ void SyncUpStub_CorruptNextReply(void)
     corrupt_next_reply = 1;
 }
 
+/* Test hook: the next bulk IN read of any device fails with ERROR_GEN_FAILURE. */
+void SyncUpStub_FailNextRead(void)
+{
+    fail_next_read = 1;
+}
+
 /* ---- setupapi ---- */
 
 void *SetupDiGetClassDevsW(const GUID *class_guid, const uint16_t *enumerator, void *parent, uint32_t flags)
@@ -399,6 +408,15 @@ void *CreateFileW(const uint16_t *name, uint32_t access, uint32_t share, void *s
     }
     errno = ERROR_FILE_NOT_FOUND;
     return (void *)-1;
+}
+
+/* Every call here completes at once and queues no completion, which is the mode WinUsbDevice
+ * sets (FILE_SKIP_COMPLETION_PORT_ON_SUCCESS). */
+BOOL SetFileCompletionNotificationModes(void *file, uint8_t flags)
+{
+    (void)file;
+    (void)flags;
+    return 1;
 }
 
 /* ---- winusb ---- */
@@ -537,7 +555,16 @@ BOOL WinUsb_WritePipe(interface_t *handle, uint8_t pipe, const uint8_t *buffer, 
         return 0;
     }
     pthread_mutex_lock(&d->lock);
-    handle_request(d, buffer, length);
+    /* The transfer is read as a byte stream: bytes outside a frame, such as the zeros that pad a
+     * write to whole packets, are skipped, and every frame is answered. */
+    for (uint32_t at = 0; at < length; at++)
+    {
+        if (buffer[at] == 0x02 && length - at >= 5)
+        {
+            handle_request(d, buffer + at, length - at);
+            at += buffer[at + 2] + 4u;
+        }
+    }
     pthread_cond_broadcast(&d->arrived);
     pthread_mutex_unlock(&d->lock);
     *transferred = length;
@@ -555,6 +582,12 @@ BOOL WinUsb_ReadPipe(interface_t *handle, uint8_t pipe, uint8_t *buffer, uint32_
     if (handle->number != 1 || pipe != BULK_IN)
     {
         errno = ERROR_ACCESS_DENIED;
+        return 0;
+    }
+    if (fail_next_read)
+    {
+        fail_next_read = 0;
+        errno = ERROR_GEN_FAILURE;
         return 0;
     }
     struct timespec deadline;

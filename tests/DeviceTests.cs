@@ -1,5 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
+using System.Text;
+using Dravilio.IO;
 using Dravilio.IO.USB;
 using Dravilio.Updater;
 using Xunit;
@@ -18,6 +20,9 @@ namespace JaldeRa.Tests
 
         [DllImport("winusb.dll")]
         private static extern void SyncUpStub_CorruptNextReply();
+
+        [DllImport("winusb.dll")]
+        private static extern void SyncUpStub_FailNextRead();
 
         public DeviceTests()
         {
@@ -76,6 +81,27 @@ namespace JaldeRa.Tests
 
             SyncUpStub_CorruptNextReply();
             Assert.Equal("", device.GetHwPartNumber());
+        }
+
+        [Fact]
+        public void AWriteSendsCountBytesAndAFailedReadClosesTheDevice()
+        {
+            device.Close();
+            using (UsbOrSerialDevice usb = new UsbOrSerialDevice())
+            {
+                Assert.True(usb.Open(Serial));
+
+                // Two requests, hardware and boot loader part number, of which only the first is counted.
+                usb.Write(new byte[] { 0x02, 0x13, 0x00, 0x00, 0x03, 0x02, 0x14, 0x00, 0x00, 0x03 }, 0, 5);
+                WindowTests.WaitFor(() => usb.BytesToRead >= 15);
+                byte[] reply = new byte[usb.BytesToRead];
+                usb.Read(reply);
+                Assert.Equal("HW-1040-02", Encoding.ASCII.GetString(reply, 3, reply.Length - 5));
+
+                SyncUpStub_FailNextRead();
+                WindowTests.WaitFor(() => !usb.IsOpen);
+                Assert.False(usb.IsOpen);
+            }
         }
 
         [Fact]

@@ -73,7 +73,7 @@ namespace JaldeRa.Tests
         {
             WinUsbDevice device = new WinUsbDevice();
 
-            Assert.Equal("**Hex0A 41  **ASCII0 A", device.DebugDumpBuffer(new byte[] { 0x0A, 0x41 }));
+            Assert.Equal("**Hex0A 41  **ASCII A", device.DebugDumpBuffer(new byte[] { 0x0A, 0x41 }));
             Assert.Equal("Empty buffer returned", device.DebugDumpBuffer(new byte[0]));
         }
 

@@ -293,9 +293,6 @@ namespace Dravilio.IO.USB
         /// <param name="count"></param>
         public unsafe void Write(byte[] buffer, int count)
         {
-            // create the wait event for synchronous IO
-            ManualResetEvent txDone = new ManualResetEvent(false);
-
             if (!isOpen)
             {
                 throw new InvalidOperationException("Port is not open");
@@ -305,6 +302,9 @@ namespace Dravilio.IO.USB
             {
                 throw new ArgumentNullException("Buffer is null");
             }
+
+            // create the wait event for synchronous IO
+            ManualResetEvent txDone = new ManualResetEvent(false);
 
             // round writes to multiples of maxPacketSize (if required)
             int newcount = ((count + devInfo.bulkOutPacketSize - 1) / devInfo.bulkOutPacketSize) * devInfo.bulkOutPacketSize;
@@ -339,16 +339,14 @@ namespace Dravilio.IO.USB
             // setup the strucure to use async writing
             Overlapped aIo = new Overlapped();
             // Asynchronous IO
-            NativeOverlapped* nativeovl = aIo.Pack(completeCallback, buffer);
+            NativeOverlapped* nativeovl = aIo.Pack(completeCallback, newbuffer);
 
             // send the data down the WinUsbPipe
             ulong bytesWritten = 0;
-            // The write sends buffer with its own length, not newbuffer or count, so the rounding
-            // above has no effect on what goes to the device.
             bool bWrite = WinUsb_WritePipe(devInfo.winUsbAssociatedHandle,
                                         devInfo.bulkOutPipe,
-                                        buffer,
-                                        (uint)buffer.Length,
+                                        newbuffer,
+                                        (uint)newcount,
                                         ref bytesWritten,
                                         nativeovl);
             if (!bWrite)
@@ -366,15 +364,16 @@ namespace Dravilio.IO.USB
 
                     Overlapped.Unpack(nativeovl);
                     Overlapped.Free(nativeovl);
+                    txDone.Close();
 
+                    // The failure goes to the ErrorReceived handler, or is thrown when none is
+                    // attached.
                     if (ErrorReceived != null)
                     {
                         ErrorReceived(this, new ErrorWrapper(err));
-                        // The return only happens when a handler is attached, so with no
-                        // ErrorReceived subscriber the failure is silently ignored and txDone is
-                        // closed below.
                         return;
                     }
+                    throw new System.ComponentModel.Win32Exception(err);
                 }
             }
             else
@@ -553,10 +552,14 @@ namespace Dravilio.IO.USB
                                 // isOpen false, which ends the loop.
                                 CloseDeviceHandle();
                             }
-                            else if (ErrorReceived != null)
+                            else
                             {
+                                // Any other error closes the device, which ends the loop.
                                 CloseDeviceHandle();
-                                ErrorReceived(this, new ErrorWrapper(w32Err));
+                                if (ErrorReceived != null)
+                                {
+                                    ErrorReceived(this, new ErrorWrapper(w32Err));
+                                }
                             }
                         }
                         // errorValue is only refreshed by the completion callback, so a value from
@@ -615,6 +618,8 @@ namespace Dravilio.IO.USB
                 }
                 catch (Exception ex)
                 {
+                    // The loop has ended, so the device is closed and IsOpen turns false.
+                    CloseDeviceHandle();
                     if (ErrorReceived != null)
                     {
                         ErrorReceived(this, new System.Runtime.InteropServices.ErrorWrapper(ex));
@@ -633,6 +638,7 @@ namespace Dravilio.IO.USB
                     {
                         Marshal.FreeHGlobal(rxOverlapped);
                         rxOverlapped = IntPtr.Zero;
+                        rxEvent.Close();
                         rxEvent = null;
                     }
                 }
@@ -702,8 +708,9 @@ namespace Dravilio.IO.USB
 
         /// <summary>
         /// Opens the device path for overlapped read and write and binds it to the thread-pool I/O
-        /// completion port so the overlapped callbacks are delivered. If the first attempt fails it
-        /// waits 1 s and tries once more, which covers a device that is still re-enumerating.
+        /// completion port so the overlapped callbacks are delivered. An operation that succeeds at
+        /// once queues no callback, so the caller frees its overlapped itself. If the first attempt
+        /// fails it waits 1 s and tries once more, which covers a device that is still re-enumerating.
         /// </summary>
         internal bool GetDeviceHandle(string devicePathName)
         {
@@ -740,12 +747,14 @@ namespace Dravilio.IO.USB
                 {
                     // Binding is required for the IOCompletionCallback delegates in Write and
                     // CommEventThread to run.
-                    return System.Threading.ThreadPool.BindHandle(devInfo.deviceHandle);
+                    return System.Threading.ThreadPool.BindHandle(devInfo.deviceHandle) &&
+                        WinUsbFileIO.SetFileCompletionNotificationModes(devInfo.deviceHandle, WinUsbFileIO.FILE_SKIP_COMPLETION_PORT_ON_SUCCESS);
                 }
             }
             else
             {
-                return System.Threading.ThreadPool.BindHandle(devInfo.deviceHandle);
+                return System.Threading.ThreadPool.BindHandle(devInfo.deviceHandle) &&
+                    WinUsbFileIO.SetFileCompletionNotificationModes(devInfo.deviceHandle, WinUsbFileIO.FILE_SKIP_COMPLETION_PORT_ON_SUCCESS);
             }
 
         }
@@ -1118,7 +1127,7 @@ namespace Dravilio.IO.USB
             foreach (byte dbyte in buffer)
             {
                 string val;
-                val = (dbyte < 0x0F) ? "0" : "";
+                val = "";
                 // Only printable ASCII from 0x21 to 0x7E is shown; other bytes become a space.
                 if (dbyte > 0x20 && dbyte < 0x7F)
                 {
