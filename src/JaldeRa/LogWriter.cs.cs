@@ -26,7 +26,7 @@ namespace JaldeRa
             /// <summary>
             /// This is a flag for the initialization system
             /// </summary>
-            Firmware = 0x00,
+            Firmware = 0x200,
             /// <summary>
             /// This is a flag that sets the last update as the ECHO system.
             /// </summary>
@@ -96,7 +96,9 @@ namespace JaldeRa
                 return names.ToArray();
             }
 
-            StreamReader reader = new StreamReader(logFile, Encoding.UTF8);
+            // The writer of TimeStampedLogUpdate may hold the file open for writing, so the reader
+            // shares it.
+            StreamReader reader = new StreamReader(new FileStream(logFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite), Encoding.UTF8);
             
             //Read a line from the log
             String line;
@@ -200,7 +202,7 @@ namespace JaldeRa
             // Each row has the layout timestamp, log version, update type, name, serial, boot
             // version, app version, iWRAP version, hardware part, boot part, app part, MAC
             // address. The name therefore lands at index 3, which GetNameList reads.
-            // UpdateType.Firmware is 0, so it is written by its enum name, "Firmware".
+            // UpdateType.Firmware is written by its enum name, "Firmware".
             log = now.ToString("dd/MM/yyyy HH:mm:ss.ff,") + LOG_VERSION + "," + UpdateType.Firmware + "," + name + "," + log;
             
             logWriter.WriteLine(log);
