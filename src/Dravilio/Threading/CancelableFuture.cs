@@ -139,10 +139,10 @@ namespace Dravilio.Threading
         /// <param name="function">The function to execute.</param>
         /// <param name="cancelAction">The action to execute if cancelation is requested.  The delegate has no arguments.</param>
         /// <returns>A cancelable <see cref="Future{T}"/> that can be used to obtain the result of the asynchronous operation.</returns>
-        new public static CancelableFuture<T> Create(Func<T> function, Action cancelAction)
+        public static CancelableFuture<T> Create(Func<T> function, Action cancelAction)
         {
-            // The new modifier hides the same-named Future<T> factories, so calls made through
-            // CancelableFuture<T> get a started future that carries the cancel action.
+            // Calls made through CancelableFuture<T> get a started future that carries the cancel
+            // action.
             var future = new CancelableFuture<T>(function, cancelAction);
 
             future.RunAsync();
@@ -158,7 +158,7 @@ namespace Dravilio.Threading
         /// <param name="cancelAction">The action to execute if cancelation is requested.  The delegate has no arguments.</param>
         /// <typeparam name="TArg">The type of the argument to the function.</typeparam>
         /// <returns>A cancelable <see cref="Future{T}"/> that can be used to obtain the result of the asynchronous operation.</returns>
-        new public static CancelableFuture<T> Create<TArg>(Func<TArg, T> function, TArg arg, Action cancelAction)
+        public static CancelableFuture<T> Create<TArg>(Func<TArg, T> function, TArg arg, Action cancelAction)
         {
             // Routed through the cancelable Create above so the result is started and keeps its
             // cancel action.
@@ -175,7 +175,7 @@ namespace Dravilio.Threading
         /// <typeparam name="TArg1">The type of the first argument to the function.</typeparam>
         /// <typeparam name="TArg2">The type of the second argument to the function.</typeparam>
         /// <returns>A cancelable <see cref="Future{T}"/> that can be used to obtain the result of the asynchronous operation.</returns>
-        new public static CancelableFuture<T> Create<TArg1, TArg2>(Func<TArg1, TArg2, T> function, TArg1 arg1, TArg2 arg2, Action cancelAction)
+        public static CancelableFuture<T> Create<TArg1, TArg2>(Func<TArg1, TArg2, T> function, TArg1 arg1, TArg2 arg2, Action cancelAction)
         {
             return CancelableFuture<T>.Create(() => function(arg1, arg2), cancelAction);
         }
@@ -186,7 +186,7 @@ namespace Dravilio.Threading
         /// <param name="function">The function to execute.</param>
         /// <param name="cancelAction">The action to execute if cancelation is requested.  The delegate has no arguments.</param>
         /// <returns>A cancelable <see cref="Future{T}"/> object. You must call <see cref="Future.RunAsync"/> to start the asynchronous execution before calling any method or accessing any property of the <see cref="Future{T}"/> object.</returns>
-        new public static CancelableFuture<T> CreateWithoutRunning(Func<T> function, Action cancelAction)
+        public static CancelableFuture<T> CreateWithoutRunning(Func<T> function, Action cancelAction)
         {
             // Returned unstarted; RunAsync must be called before any other member is used.
             return new CancelableFuture<T>(function, cancelAction);
