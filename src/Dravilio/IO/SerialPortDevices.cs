@@ -201,12 +201,10 @@ namespace Dravilio.IO
                 {
                     if (hdr.dbchDeviceType == DeviceChangeType.DBT_DEVTYP_PORT)
                     {
-                        IntPtr intPtr = m.LParam;
-
                         // The port name is a null-terminated UTF-16 string that follows the
                         // header. The header is three sequential uints, so the name starts 12
                         // bytes after LParam.
-                        string portName = Marshal.PtrToStringUni((IntPtr)(intPtr.ToInt64() + Marshal.SizeOf(typeof(DEV_BROADCAST_HDR))));
+                        string portName = Marshal.PtrToStringUni((IntPtr)(m.LParam.ToInt64() + Marshal.SizeOf(typeof(DEV_BROADCAST_HDR))));
                         if (attachedSerialPorts.Contains(portName))
                         {
                             attachedSerialPorts.Remove(portName);
@@ -217,8 +215,8 @@ namespace Dravilio.IO
                 {
                     if (hdr.dbchDeviceType == DeviceChangeType.DBT_DEVTYP_PORT)
                     {
-                        long index = m.LParam.ToInt64() + Marshal.SizeOf(typeof(DEV_BROADCAST_HDR));
-                        string portName = Marshal.PtrToStringUni((IntPtr)index);
+                        long nameAddress = m.LParam.ToInt64() + Marshal.SizeOf(typeof(DEV_BROADCAST_HDR));
+                        string portName = Marshal.PtrToStringUni((IntPtr)nameAddress);
                         if (!attachedSerialPorts.Contains(portName))
                         {
                             attachedSerialPorts.Add(portName);
@@ -250,7 +248,7 @@ namespace Dravilio.IO
                 {
                     const uint bufferSize = 1024;
                     // Each device starts with no IDs and no serial candidate of its own.
-                    String info = String.Empty;
+                    String instanceId = String.Empty;
                     int usbVid = 0;
                     int usbPid = 0;
 
@@ -266,52 +264,52 @@ namespace Dravilio.IO
 
                         uint length = bufferSize;
                         IntPtr buffer = Marshal.AllocHGlobal((int)bufferSize);
-                        int keyType = Registry.NtQueryKey(hDeviceRegistryKey, 3,
+                        int status = Registry.NtQueryKey(hDeviceRegistryKey, 3,
                                                                buffer,
                                                                bufferSize, ref length);
-                        if (keyType == 0)
+                        if (status == 0)
                         {
                             // The returned buffer begins with a 4-byte length of the name in
                             // bytes, followed by UTF-16 text. Hence the +4 offset and the /2 to
                             // get a character count.
-                            string str = Marshal.PtrToStringAuto((IntPtr)(buffer.ToInt64() + 4), Marshal.ReadInt32(buffer) / 2);
+                            string keyName = Marshal.PtrToStringAuto((IntPtr)(buffer.ToInt64() + 4), Marshal.ReadInt32(buffer) / 2);
                             // Splits the key path on backslashes. The third segment from the end
                             // must hold both vid_ and pid_, and the second from the end becomes
                             // the serial candidate.
-                            String[] infos = str.Split(new char[] { '\\' });
-                            if (infos != null && infos.Length > 3)
+                            String[] keyParts = keyName.Split(new char[] { '\\' });
+                            if (keyParts != null && keyParts.Length > 3)
                             {
-                                info = infos[infos.Length - 2];
-                                String temp = infos[infos.Length - 3].ToLower();
-                                if (temp != null && temp.Length > 0 &&
-                                    temp.Contains("pid_") && temp.Contains("vid_"))
+                                instanceId = keyParts[keyParts.Length - 2];
+                                String hardwareId = keyParts[keyParts.Length - 3].ToLower();
+                                if (hardwareId != null && hardwareId.Length > 0 &&
+                                    hardwareId.Contains("pid_") && hardwareId.Contains("vid_"))
                                 {
                                     try
                                     {
                                         // '&' is the default separator; '+' is used only when the
                                         // segment has no '&'.
-                                        char delimitter = '&';
-                                        if (temp.Contains('&'))
+                                        char delimiter = '&';
+                                        if (hardwareId.Contains('&'))
                                         {
-                                            delimitter = '&';
+                                            delimiter = '&';
                                         }
-                                        else if (temp.Contains('+'))
+                                        else if (hardwareId.Contains('+'))
                                         {
-                                            delimitter = '+';
+                                            delimiter = '+';
                                         }
-                                        int start = temp.IndexOf("vid_") + 4;
+                                        int start = hardwareId.IndexOf("vid_") + 4;
                                         // VID is the text between "vid_" and the first separator.
                                         // Any substring or parse failure is swallowed, leaving
                                         // usbVid and usbPid as they were.
-                                        String vid = temp.Substring(start, temp.IndexOf(delimitter) - start);
-                                        start = temp.IndexOf("pid_") + 4;
-                                        String pid = temp.Substring(start, temp.Length - start);
-                                        if (pid.Contains(delimitter))
+                                        String vid = hardwareId.Substring(start, hardwareId.IndexOf(delimiter) - start);
+                                        start = hardwareId.IndexOf("pid_") + 4;
+                                        String pid = hardwareId.Substring(start, hardwareId.Length - start);
+                                        if (pid.Contains(delimiter))
                                         {
-                                            pid = pid.Remove(pid.IndexOf(delimitter));
+                                            pid = pid.Remove(pid.IndexOf(delimiter));
                                         }
 
-                                        // Parsed as hexadecimal: "22f3" becomes 8947.
+                                        // Both IDs are parsed as hexadecimal.
                                         usbPid = int.Parse(pid, System.Globalization.NumberStyles.AllowHexSpecifier);
                                         usbVid = int.Parse(vid, System.Globalization.NumberStyles.AllowHexSpecifier);
                                     }
@@ -330,19 +328,18 @@ namespace Dravilio.IO
                         // case, can supply the serial.
                         if (r == 0 & pType == RegistryType.REG_SZ && (propertyBuffer.ToString().ToUpper()).Equals(port.ToUpper()))
                         {
-                            // 8947 is 0x22F3; 4292 and 33256 are 0x10C4 and 0x81E8. These are the
-                            // same IDs GetSerialNumberFromPortName matches in hex.
-                            if (usbVid == 8947 || (usbVid == 4292 && usbPid == 33256))
+                            // The same IDs that GetSerialNumberFromPortName matches.
+                            if (usbVid == 0x22F3 || (usbVid == 0x10C4 && usbPid == 0x81E8))
                             {
                                 // The serial is the candidate up to its first underscore:
                                 // "ABC123_0" gives "ABC123".
-                                if (info != null && info.Contains('_'))
+                                if (instanceId != null && instanceId.Contains('_'))
                                 {
-                                    serialNumber = info.Remove(info.IndexOf('_'));
+                                    serialNumber = instanceId.Remove(instanceId.IndexOf('_'));
                                 }
                                 else
                                 {
-                                    serialNumber = info;
+                                    serialNumber = instanceId;
                                 }
                             }
                         }
