@@ -220,9 +220,9 @@ namespace Dravilio.IO.USB
             ref byte Value);
 
 
-        // Alternate SetPipePolicy code to enable Maximum_Transfer_Size pipe policy
+        // The same call for policies with a four-byte value, such as PIPE_TRANSFER_TIMEOUT
         [DllImport("winusb.dll", EntryPoint = "WinUsb_SetPipePolicy", SetLastError = true)]
-        internal static extern Boolean WinUsb_SetPipePolicy1(IntPtr InterfaceHandle,
+        internal static extern Boolean WinUsb_SetPipePolicy(IntPtr InterfaceHandle,
             byte PipeID,
             uint PolicyType,
             uint ValueLength,
@@ -566,8 +566,7 @@ namespace Dravilio.IO.USB
                         // an earlier completion stays set until another completion overwrites it.
                         if (errorValue != 0)
                         {
-                            int res = Marshal.GetLastWin32Error();
-                            res = (int)errorValue;
+                            int res = (int)errorValue;
                             if (res == 6)                           // invalid handle
                             {
                                 // Clearing isOpen is the only way out of the loop for these
@@ -660,11 +659,11 @@ namespace Dravilio.IO.USB
                     // to reset.
                     if (devInfo.bulkInPipe != 0)
                     {
-                        WinUsb_ResetPipe(devInfo.winUsbAssociatedHandle, (byte)devInfo.bulkInPipe);
+                        WinUsb_ResetPipe(devInfo.winUsbAssociatedHandle, devInfo.bulkInPipe);
                     }
                     if (devInfo.bulkOutPipe != 0)
                     {
-                        WinUsb_ResetPipe(devInfo.winUsbAssociatedHandle, (byte)devInfo.bulkOutPipe);
+                        WinUsb_ResetPipe(devInfo.winUsbAssociatedHandle, devInfo.bulkOutPipe);
                     }
                 }
 
@@ -1208,7 +1207,7 @@ namespace Dravilio.IO.USB
                 bool retval;
                 if (policyType == (uint)POLICY_TYPE.PIPE_TRANSFER_TIMEOUT)
                 {
-                    retval = WinUsb_SetPipePolicy1(InterfaceHandle, pipeId, policyType, 4, ref value);
+                    retval = WinUsb_SetPipePolicy(InterfaceHandle, pipeId, policyType, 4, ref value);
                 }
                 else
                 {
