@@ -142,8 +142,7 @@ namespace Dravilio.IO
                 {
                     Byte[] buffer = {0};
                     winUsbDevice.Read(buffer);
-                    int value = buffer[0];
-                    return value;
+                    return buffer[0];
                 }
             }
         }
