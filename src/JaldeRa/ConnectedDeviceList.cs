@@ -56,7 +56,7 @@ namespace JaldeRa
             {
                 if ((control is ConnectedDevice) && device.Serial.Equals((control as ConnectedDevice).Serial))
                 {
-                    return (device.FirmwareDiscovered()) ? false : true;
+                    return !device.FirmwareDiscovered();
                 }
             }
             //the device was not already added, so add it!
@@ -67,7 +67,7 @@ namespace JaldeRa
 
         public void RemoveDevice(String serial)
         {
-            ConnectedDevice serialFound = new ConnectedDevice();
+            ConnectedDevice serialFound = null;
             bool serialExists = false;
 
             // find the device with the matching serial number
